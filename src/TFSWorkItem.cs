@@ -319,18 +319,7 @@ namespace TFSWorkItemLink
 
                     if (changeSet != null)
                     {
-                        Type artifactType = teamFoundationCommonAssembly.GetType("Microsoft.TeamFoundation.ArtifactLinkIds");
-                        FieldInfo fieldLoc = artifactType.GetField("Changeset");
-                        
-                        // The link type is looked up by its registered name "Fixed in Changeset".
-                        // If the name is not registered, the indexer throws and the catch block
-                        // reports it.
-                        dynamic linktype = store.RegisteredLinkTypes["Fixed in Changeset"];
-                        Type linkType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.ExternalLink");
-                        // The external link points at the changeset's artifact URI, in its
-                        // absolute string form.
-                        object[] arguments = new object[] { linktype, changeSet.ArtifactUri.AbsoluteUri };
-                        object link = Activator.CreateInstance(linkType, arguments);
+                        object link = changesetLink(store, changeSet);
 
                         if (link != null)
                         {
@@ -372,16 +361,53 @@ namespace TFSWorkItemLink
             }
         }
 
+        /// <summary>
+        /// Builds the "Fixed in Changeset" external link from a work item to the changeset, the one
+        /// that LinkWorkItemToChangeset adds and UnLinkWorkItemFromChangeset removes.
+        /// </summary>
+        private object changesetLink(dynamic store, dynamic changeSet)
+        {
+            Type artifactType = teamFoundationCommonAssembly.GetType("Microsoft.TeamFoundation.ArtifactLinkIds");
+            FieldInfo fieldLoc = artifactType.GetField("Changeset");
+            
+            // The link type is looked up by its registered name "Fixed in Changeset".
+            // If the name is not registered, the indexer throws and the caller's catch block
+            // reports it.
+            dynamic linktype = store.RegisteredLinkTypes["Fixed in Changeset"];
+            Type linkType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.ExternalLink");
+            // The external link points at the changeset's artifact URI, in its
+            // absolute string form.
+            object[] arguments = new object[] { linktype, changeSet.ArtifactUri.AbsoluteUri };
+            return Activator.CreateInstance(linkType, arguments);
+        }
+
         public string GetWorkItems(string TeamProject, string Folder, string QueryName)
         {
             string      result = "";
             object      queryHierarchyItems = null;
             string[]    tProjects = TeamProject.Split(new Char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
-            foreach (string tProject in tProjects)
+            try
             {
-                if ((queryHierarchyItems != null) && (Folder.Equals("")))
-                    Folder = "Team Queries";
+                foreach (string tProject in tProjects)
+                {
+                    dynamic store = workItemStore;
+                    queryHierarchyItems = store.Projects[tProject].QueryHierarchy;
+
+                    if ((queryHierarchyItems != null) && (Folder.Equals("")))
+                        Folder = "Team Queries";
+
+                    // A missing folder or query makes the indexer throw, and the catch block
+                    // reports it. @project stands for the project, quoted as a WIQL string literal.
+                    dynamic queryHierarchy = queryHierarchyItems;
+                    string wiql = queryHierarchy[Folder][QueryName].QueryText;
+                    result = queryWorkItems(wiql.Replace("@project", "'" + tProject.Replace("'", "''") + "'"), result);
+                }
+            }
+            catch (Exception ex)
+            {
+                result = "Error retrieving work item list";
+                lastError = result + " : " + ex.Message;
             }
 
             return result;
@@ -407,7 +433,15 @@ namespace TFSWorkItemLink
             }
 
             wiql += " Order by ID";
-            
+
+            return queryWorkItems(wiql, result);
+        }
+
+        /// <summary>
+        /// Runs the WIQL and appends a record for each work item found to result.
+        /// </summary>
+        private string queryWorkItems(string wiql, string result)
+        {
             // Extract the ids of all the work items
             Type type = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItemStore");
             Type coreFieldType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.CoreField");
@@ -527,6 +561,7 @@ namespace TFSWorkItemLink
             }
             catch (Exception ex)
             {
+                success = false;
                 lastError = ex.Message;
             }
 
@@ -544,7 +579,7 @@ namespace TFSWorkItemLink
             if (lastError.Length > 0)
                 lastError += " : ";
 
-            lastError += "Failed to intiatialize Team Foundation Server URL in TFSWorkItemLin.dll : " + lastError;
+            lastError = "Failed to intiatialize Team Foundation Server URL in TFSWorkItemLin.dll : " + lastError;
             return -1; // failed to initialize correctly
         }
 
@@ -553,9 +588,49 @@ namespace TFSWorkItemLink
             return -1;
         }
 
+        /// <summary>
+        /// Returns 1 when the changeset link is removed and saved, and -1 otherwise, with the reason
+        /// in lastError. Any exception is caught and turned into -1.
+        /// </summary>
         public int UnLinkWorkItemFromChangeset(int WorkItemID, int ChangeSetID)
         {
-            return -1;
+            try
+            {
+                dynamic store = workItemStore;
+                dynamic workItem = store.GetWorkItem(WorkItemID);
+
+                if (workItem != null)
+                {
+                    dynamic versionControl = versionControlServer;
+                    dynamic changeSet = versionControl.GetChangeset(ChangeSetID);
+
+                    if (changeSet != null)
+                    {
+                        dynamic workItemLink = changesetLink(store, changeSet);
+
+                        if (workItem.Links.Contains(workItemLink))
+                        {
+                            workItem.Links.Remove(workItemLink);
+                            workItem.Save();
+                            return 1; // Work item link to changeset was removed
+                        }
+
+                        lastError = "Failed to remove work item link for changeset";
+                        return -1;
+                    }
+
+                    lastError = "ChangeSet " + ChangeSetID + " does not exist.";
+                    return -1;
+                }
+
+                lastError = "WorkItem " + WorkItemID + " does not exist.";
+                return -1;
+            }
+            catch (Exception ex)
+            {
+                lastError = String.Format("Error unlinking Work Item Id: {0} from Changeset Id: {1} in TFSWorkitemLink.dll : " + ex.Message, WorkItemID, ChangeSetID);
+                return -1;
+            }
         }
     }
 }
