@@ -30,7 +30,7 @@ namespace TFSWorkItemLink.Tests
         private static string Collection()
         {
             string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
-            File.WriteAllText(path, File.ReadAllText("collection.xml").Replace("\"ann\"", "\"" + Environment.UserName + "\""));
+            File.WriteAllText(path, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "collection.xml")).Replace("\"ann\"", "\"" + Environment.UserName + "\""));
             return new Uri(path).AbsoluteUri;
         }
 
