@@ -20,9 +20,9 @@ namespace Example
             }
 
             Console.WriteLine(String.Join("\t", tfsWorkItemLink.WorkItemFields()));
-            // Records are double-quoted and joined by commas.
+            // Records are double-quoted and joined by commas; a quote in a title is doubled.
             foreach (string record in tfsWorkItemLink.GetWorkItems("*", true).Split(new[] { "\",\"" }, StringSplitOptions.None))
-                Console.WriteLine(record.Trim('"'));
+                Console.WriteLine(record.Trim('"').Replace("\"\"", "\""));
 
             if (args.Length > 2)
             {

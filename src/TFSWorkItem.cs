@@ -356,7 +356,7 @@ namespace TFSWorkItemLink
             }
             catch (Exception ex)
             {
-                lastError = String.Format("Error linking Work Item Id: {0} to Changeset Id: {1} in TFSWorkitemLink.dll : " + ex.Message, WorkItemID, ChangeSetID);
+                lastError = String.Format("Error linking Work Item Id: {0} to Changeset Id: {1} in TFSWorkitemLink.dll : {2}", WorkItemID, ChangeSetID, ex.Message);
                 return -1;
             }
         }
@@ -402,6 +402,10 @@ namespace TFSWorkItemLink
                     dynamic queryHierarchy = queryHierarchyItems;
                     string wiql = queryHierarchy[Folder][QueryName].QueryText;
                     result = queryWorkItems(wiql.Replace("@project", "'" + tProject.Replace("'", "''") + "'"), result);
+
+                    // A failed query answers the error text alone, without the other projects' records.
+                    if (result.Equals("Error retrieving work item list"))
+                        break;
                 }
             }
             catch (Exception ex)
@@ -442,31 +446,32 @@ namespace TFSWorkItemLink
         /// </summary>
         private string queryWorkItems(string wiql, string result)
         {
-            // Extract the ids of all the work items
-            Type type = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItemStore");
-            Type coreFieldType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.CoreField");
-
-            // Query(string) is picked by its exact signature, because the store type is only
-            // available through reflection.
-            MethodInfo method = type.GetMethod("Query", new[] { typeof(string) });
-            object[] arguments = new object[] { wiql };
-            IEnumerable queryResults = (IEnumerable)method.Invoke(workItemStore, arguments);
-
-            // The CoreField enum values are parsed by name at run time and then used as keys for
-            // the Fields indexer.
-            dynamic workItemIDType = Enum.Parse(coreFieldType, "Id");
-            dynamic titleIDType = Enum.Parse(coreFieldType, "Title");
-            dynamic teamProjectIDType = Enum.Parse(coreFieldType, "TeamProject");
-            dynamic typeIDType = Enum.Parse(coreFieldType, "WorkItemType");
-            dynamic stateIDType = Enum.Parse(coreFieldType, "State");
-            dynamic assignedToIDType = Enum.Parse(coreFieldType, "AssignedTo");
-
             try
             {
+                // Extract the ids of all the work items
+                Type type = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItemStore");
+                Type coreFieldType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.CoreField");
+
+                // Query(string) is picked by its exact signature, because the store type is only
+                // available through reflection.
+                MethodInfo method = type.GetMethod("Query", new[] { typeof(string) });
+                object[] arguments = new object[] { wiql };
+                IEnumerable queryResults = (IEnumerable)method.Invoke(workItemStore, arguments);
+
+                // The CoreField enum values are parsed by name at run time and then used as keys for
+                // the Fields indexer.
+                dynamic workItemIDType = Enum.Parse(coreFieldType, "Id");
+                dynamic titleIDType = Enum.Parse(coreFieldType, "Title");
+                dynamic teamProjectIDType = Enum.Parse(coreFieldType, "TeamProject");
+                dynamic typeIDType = Enum.Parse(coreFieldType, "WorkItemType");
+                dynamic stateIDType = Enum.Parse(coreFieldType, "State");
+                dynamic assignedToIDType = Enum.Parse(coreFieldType, "AssignedTo");
+
                 // Each work item becomes one double-quoted record with six tab-separated fields:
                 // id, title, project, type, state and assigned-to. Records are joined by commas.
                 // For example, two items give "\"1\tFix\tProj\tBug\tActive\tAnn\",\"2\t...\"". No
-                // results give an empty string.
+                // results give an empty string. A quote in a title is doubled, as in CSV, and a tab
+                // in it becomes a space, so that the title stays one field of its record.
                 foreach (dynamic result1 in queryResults)
                 {
                     if (result.Length > 0)
@@ -479,7 +484,7 @@ namespace TFSWorkItemLink
                     dynamic fState = result1.Fields[stateIDType];
                     dynamic fAssignedTo = result1.Fields[assignedToIDType];
 
-                    result += "\"" + fId.Value + "\t" + fTitle.Value + "\t" + fTeamProject.Value + "\t" + fType.Value + "\t" + fState.Value + "\t" + fAssignedTo.Value + "\"";
+                    result += "\"" + fId.Value + "\t" + fTitle.Value.Replace("\"", "\"\"").Replace("\t", " ") + "\t" + fTeamProject.Value + "\t" + fType.Value + "\t" + fState.Value + "\t" + fAssignedTo.Value + "\"";
                 }                
             }
             catch (Exception ex)
@@ -628,7 +633,7 @@ namespace TFSWorkItemLink
             }
             catch (Exception ex)
             {
-                lastError = String.Format("Error unlinking Work Item Id: {0} from Changeset Id: {1} in TFSWorkitemLink.dll : " + ex.Message, WorkItemID, ChangeSetID);
+                lastError = String.Format("Error unlinking Work Item Id: {0} from Changeset Id: {1} in TFSWorkitemLink.dll : {2}", WorkItemID, ChangeSetID, ex.Message);
                 return -1;
             }
         }

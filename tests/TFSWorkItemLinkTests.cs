@@ -119,9 +119,11 @@ namespace TFSWorkItemLink.Tests
         [Fact]
         public void GetWorkItemsByFilterAppliesEveryCondition()
         {
-            TFSWorkItemLink32 tfsWorkItemLink = Connected(Collection());
+            string uri = Collection();
+            File.WriteAllText(new Uri(uri).LocalPath, File.ReadAllText(new Uri(uri).LocalPath).Replace("Images load slowly", "Images &quot;load&quot;&#9;slowly, at times"));
+            TFSWorkItemLink32 tfsWorkItemLink = Connected(uri);
 
-            Assert.Equal("\"1\tLogin rejects a valid password\tWeb\tBug\tActive\t" + Environment.UserName + "\",\"6\tImages load slowly\tWeb\tBug\tActive\tbob\"",
+            Assert.Equal("\"1\tLogin rejects a valid password\tWeb\tBug\tActive\t" + Environment.UserName + "\",\"6\tImages \"\"load\"\" slowly, at times\tWeb\tBug\tActive\tbob\"",
                          tfsWorkItemLink.GetWorkItems("System.WorkItemType = 'Bug',[System.TeamProject] = 'Web'"));
             Assert.Equal(tfsWorkItemLink.WorkItemFields().Length, tfsWorkItemLink.GetWorkItems("").Split(',')[0].Split('\t').Length);
         }
@@ -143,6 +145,8 @@ namespace TFSWorkItemLink.Tests
             Assert.Equal("3", Ids(tfsWorkItemLink.GetWorkItems("Bob's Shop", true)));
             Assert.Equal("Error retrieving work item list", tfsWorkItemLink.GetWorkItems("Web", "", "Closed Bugs"));
             Assert.Contains("Closed Bugs", tfsWorkItemLink.LastError());
+            Assert.Equal("Error retrieving work item list", tfsWorkItemLink.GetWorkItems("State ~ 'Active'"));
+            Assert.Equal("Error retrieving work item list", new TFSWorkItemLink32().GetWorkItems("Web", true));
         }
     }
 }
