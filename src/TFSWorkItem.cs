@@ -373,12 +373,12 @@ namespace TFSWorkItemLink
             // The link type is looked up by its registered name "Fixed in Changeset".
             // If the name is not registered, the indexer throws and the caller's catch block
             // reports it.
-            dynamic linktype = store.RegisteredLinkTypes["Fixed in Changeset"];
-            Type linkType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.ExternalLink");
+            dynamic registeredLinkType = store.RegisteredLinkTypes["Fixed in Changeset"];
+            Type externalLinkType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.ExternalLink");
             // The external link points at the changeset's artifact URI, in its
             // absolute string form.
-            object[] arguments = new object[] { linktype, changeSet.ArtifactUri.AbsoluteUri };
-            return Activator.CreateInstance(linkType, arguments);
+            object[] arguments = new object[] { registeredLinkType, changeSet.ArtifactUri.AbsoluteUri };
+            return Activator.CreateInstance(externalLinkType, arguments);
         }
 
         public string GetWorkItems(string TeamProject, string Folder, string QueryName)
@@ -472,17 +472,17 @@ namespace TFSWorkItemLink
                 // For example, two items give "\"1\tFix\tProj\tBug\tActive\tAnn\",\"2\t...\"". No
                 // results give an empty string. A quote in a title is doubled, as in CSV, and a tab
                 // in it becomes a space, so that the title stays one field of its record.
-                foreach (dynamic result1 in queryResults)
+                foreach (dynamic workItem in queryResults)
                 {
                     if (result.Length > 0)
                         result += ",";
 
-                    dynamic fId = result1.Fields[workItemIDType];
-                    dynamic fTitle = result1.Fields[titleIDType];
-                    dynamic fTeamProject = result1.Fields[teamProjectIDType];
-                    dynamic fType = result1.Fields[typeIDType];
-                    dynamic fState = result1.Fields[stateIDType];
-                    dynamic fAssignedTo = result1.Fields[assignedToIDType];
+                    dynamic fId = workItem.Fields[workItemIDType];
+                    dynamic fTitle = workItem.Fields[titleIDType];
+                    dynamic fTeamProject = workItem.Fields[teamProjectIDType];
+                    dynamic fType = workItem.Fields[typeIDType];
+                    dynamic fState = workItem.Fields[stateIDType];
+                    dynamic fAssignedTo = workItem.Fields[assignedToIDType];
 
                     result += "\"" + fId.Value + "\t" + fTitle.Value.Replace("\"", "\"\"").Replace("\t", " ") + "\t" + fTeamProject.Value + "\t" + fType.Value + "\t" + fState.Value + "\t" + fAssignedTo.Value + "\"";
                 }                
