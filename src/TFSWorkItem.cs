@@ -255,8 +255,7 @@ namespace TFSWorkItemLink
                         {
                             foreach (ParameterInfo pi in mi.GetParameters())
                             {
-                                string sParameterType = pi.ParameterType.Name;
-                                if (sParameterType == "Type")
+                                if (pi.ParameterType.Name == "Type")
                                 {
                                     foundMethod = true;
                                     method = mi;
@@ -319,14 +318,10 @@ namespace TFSWorkItemLink
 
                     if (changeSet != null)
                     {
-                        object link = changesetLink(store, changeSet);
+                        dynamic workItemLink = changesetLink(store, changeSet);
 
-                        if (link != null)
+                        if (workItemLink != null)
                         {
-                            dynamic changesetLinkType = store.RegisteredLinkTypes["Fixed in Changeset"];
-                            dynamic linkedChangeset = versionControl.GetChangeset(ChangeSetID);
-                            dynamic workItemLink = link;
-
                             // The Contains check stops the same changeset link being added twice.
                             // A duplicate returns -1 without saving.
                             if (!workItem.Links.Contains(workItemLink))
@@ -336,7 +331,7 @@ namespace TFSWorkItemLink
                                 // same revision as the new link.
                                 workItem.History = "Automatically associated with changeset " + ChangeSetID;
                                 workItem.Save();
-                                return 1; // Work item was be added to changeset
+                                return 1; // Work item link to changeset was added
                             }
 
                             lastError = "Failed to add work item link for changeset";
@@ -384,7 +379,7 @@ namespace TFSWorkItemLink
         public string GetWorkItems(string TeamProject, string Folder, string QueryName)
         {
             string      result = "";
-            object      queryHierarchyItems = null;
+            dynamic     queryHierarchyItems = null;
             string[]    tProjects = TeamProject.Split(new Char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 
             try
@@ -399,8 +394,7 @@ namespace TFSWorkItemLink
 
                     // A missing folder or query makes the indexer throw, and the catch block
                     // reports it. @project stands for the project, quoted as a WIQL string literal.
-                    dynamic queryHierarchy = queryHierarchyItems;
-                    string wiql = queryHierarchy[Folder][QueryName].QueryText;
+                    string wiql = queryHierarchyItems[Folder][QueryName].QueryText;
                     result = queryWorkItems(wiql.Replace("@project", "'" + tProject.Replace("'", "''") + "'"), result);
 
                     // A failed query answers the error text alone, without the other projects' records.
@@ -424,7 +418,6 @@ namespace TFSWorkItemLink
         /// </summary>
         public string GetWorkItems(string Filter)
         {            
-            string result = "";
             string wiql = "Select ID, Title, System.TeamProject, System.AssignedTo, System.WorkItemType from WorkItem where (State = 'Active')";
             
             if (!String.IsNullOrWhiteSpace(Filter))
@@ -438,7 +431,7 @@ namespace TFSWorkItemLink
 
             wiql += " Order by ID";
 
-            return queryWorkItems(wiql, result);
+            return queryWorkItems(wiql, "");
         }
 
         /// <summary>
@@ -550,7 +543,7 @@ namespace TFSWorkItemLink
 
                 ValidateInstall();
                 // Both fields must be set for the assembly load to go ahead.
-                success = ((teamFoundationInstallPath != null) && (teamFoundationVersion != null)) ? true : false;
+                success = (teamFoundationInstallPath != null) && (teamFoundationVersion != null);
                 if (success)    success = loadTFSAssemblies();
                 if (success)
                 {                    
