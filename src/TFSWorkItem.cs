@@ -392,14 +392,10 @@ namespace TFSWorkItemLink
                     if ((queryHierarchyItems != null) && (Folder.Equals("")))
                         Folder = "Team Queries";
 
-                    // A missing folder or query makes the indexer throw, and the catch block
-                    // reports it. @project stands for the project, quoted as a WIQL string literal.
+                    // A missing folder or query makes the indexer throw, as does a failed query, and
+                    // the catch block reports it. @project stands for the project, quoted as a WIQL string literal.
                     string wiql = queryHierarchyItems[Folder][QueryName].QueryText;
                     result = queryWorkItems(wiql.Replace("@project", "'" + tProject.Replace("'", "''") + "'"), result);
-
-                    // A failed query answers the error text alone, without the other projects' records.
-                    if (result.Equals("Error retrieving work item list"))
-                        break;
                 }
             }
             catch (Exception ex)
@@ -418,6 +414,7 @@ namespace TFSWorkItemLink
         /// </summary>
         public string GetWorkItems(string Filter)
         {            
+            string result = "";
             string wiql = "Select ID, Title, System.TeamProject, System.AssignedTo, System.WorkItemType from WorkItem where (State = 'Active')";
             
             if (!String.IsNullOrWhiteSpace(Filter))
@@ -431,54 +428,9 @@ namespace TFSWorkItemLink
 
             wiql += " Order by ID";
 
-            return queryWorkItems(wiql, "");
-        }
-
-        /// <summary>
-        /// Runs the WIQL and appends a record for each work item found to result.
-        /// </summary>
-        private string queryWorkItems(string wiql, string result)
-        {
             try
             {
-                // Extract the ids of all the work items
-                Type type = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItemStore");
-                Type coreFieldType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.CoreField");
-
-                // Query(string) is picked by its exact signature, because the store type is only
-                // available through reflection.
-                MethodInfo method = type.GetMethod("Query", new[] { typeof(string) });
-                object[] arguments = new object[] { wiql };
-                IEnumerable queryResults = (IEnumerable)method.Invoke(workItemStore, arguments);
-
-                // The CoreField enum values are parsed by name at run time and then used as keys for
-                // the Fields indexer.
-                dynamic workItemIDType = Enum.Parse(coreFieldType, "Id");
-                dynamic titleIDType = Enum.Parse(coreFieldType, "Title");
-                dynamic teamProjectIDType = Enum.Parse(coreFieldType, "TeamProject");
-                dynamic typeIDType = Enum.Parse(coreFieldType, "WorkItemType");
-                dynamic stateIDType = Enum.Parse(coreFieldType, "State");
-                dynamic assignedToIDType = Enum.Parse(coreFieldType, "AssignedTo");
-
-                // Each work item becomes one double-quoted record with six tab-separated fields:
-                // id, title, project, type, state and assigned-to. Records are joined by commas.
-                // For example, two items give "\"1\tFix\tProj\tBug\tActive\tAnn\",\"2\t...\"". No
-                // results give an empty string. A quote in a title is doubled, as in CSV, and a tab
-                // in it becomes a space, so that the title stays one field of its record.
-                foreach (dynamic workItem in queryResults)
-                {
-                    if (result.Length > 0)
-                        result += ",";
-
-                    dynamic fId = workItem.Fields[workItemIDType];
-                    dynamic fTitle = workItem.Fields[titleIDType];
-                    dynamic fTeamProject = workItem.Fields[teamProjectIDType];
-                    dynamic fType = workItem.Fields[typeIDType];
-                    dynamic fState = workItem.Fields[stateIDType];
-                    dynamic fAssignedTo = workItem.Fields[assignedToIDType];
-
-                    result += "\"" + fId.Value + "\t" + fTitle.Value.Replace("\"", "\"\"").Replace("\t", " ") + "\t" + fTeamProject.Value + "\t" + fType.Value + "\t" + fState.Value + "\t" + fAssignedTo.Value + "\"";
-                }                
+                result = queryWorkItems(wiql, result);
             }
             catch (Exception ex)
             {
@@ -487,6 +439,54 @@ namespace TFSWorkItemLink
                 result = "Error retrieving work item list";
                 lastError = result + " : " + ex.Message;
             }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Runs the WIQL and appends a record for each work item found to result. A failed query
+        /// throws to the caller.
+        /// </summary>
+        private string queryWorkItems(string wiql, string result)
+        {
+            // Extract the ids of all the work items
+            Type type = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.WorkItemStore");
+            Type coreFieldType = teamFoundationWorkItemTrackingAssembly.GetType("Microsoft.TeamFoundation.WorkItemTracking.Client.CoreField");
+
+            // Query(string) is picked by its exact signature, because the store type is only
+            // available through reflection.
+            MethodInfo method = type.GetMethod("Query", new[] { typeof(string) });
+            object[] arguments = new object[] { wiql };
+            IEnumerable queryResults = (IEnumerable)method.Invoke(workItemStore, arguments);
+
+            // The CoreField enum values are parsed by name at run time and then used as keys for
+            // the Fields indexer.
+            dynamic workItemIDType = Enum.Parse(coreFieldType, "Id");
+            dynamic titleIDType = Enum.Parse(coreFieldType, "Title");
+            dynamic teamProjectIDType = Enum.Parse(coreFieldType, "TeamProject");
+            dynamic typeIDType = Enum.Parse(coreFieldType, "WorkItemType");
+            dynamic stateIDType = Enum.Parse(coreFieldType, "State");
+            dynamic assignedToIDType = Enum.Parse(coreFieldType, "AssignedTo");
+
+            // Each work item becomes one double-quoted record with six tab-separated fields:
+            // id, title, project, type, state and assigned-to. Records are joined by commas.
+            // For example, two items give "\"1\tFix\tProj\tBug\tActive\tAnn\",\"2\t...\"". No
+            // results give an empty string. A quote in a title is doubled, as in CSV, and a tab
+            // in it becomes a space, so that the title stays one field of its record.
+            foreach (dynamic workItem in queryResults)
+            {
+                if (result.Length > 0)
+                    result += ",";
+
+                dynamic fId = workItem.Fields[workItemIDType];
+                dynamic fTitle = workItem.Fields[titleIDType];
+                dynamic fTeamProject = workItem.Fields[teamProjectIDType];
+                dynamic fType = workItem.Fields[typeIDType];
+                dynamic fState = workItem.Fields[stateIDType];
+                dynamic fAssignedTo = workItem.Fields[assignedToIDType];
+
+                result += "\"" + fId.Value + "\t" + fTitle.Value.Replace("\"", "\"\"").Replace("\t", " ") + "\t" + fTeamProject.Value + "\t" + fType.Value + "\t" + fState.Value + "\t" + fAssignedTo.Value + "\"";
+            }                
 
             return result;
         }
